@@ -422,7 +422,14 @@ namespace renvaTix.Infrastructure.AppSecurity
 
 		public void SetAccessGroupPermission(int access_group_id, AccessGroupPermission permission)
 		{
-			
+			try
+			{
+				nvsp_InsUpd_AccessGroupPermissions.Execute( access_group_id, permission.PermissionText );
+			}
+			catch(Exception ex)
+			{
+				Trace.WriteLine(ex.Message);
+			}
 		}	
 
 		public void RemoveAccessGroupMember(int access_group_id, string account)
