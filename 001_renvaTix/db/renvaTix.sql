@@ -46,6 +46,46 @@ CREATE VIEW AccessGroupsView AS
 	FROM AccessCheckers c
 	JOIN AccessGroups g ON g.access_checker_id = c.access_checker_id;
 
+-- Agents and the hosts they run on
+
+-- platform_id is the platform configured for the host, platform_type the one found on it.
+CREATE TABLE Machines (
+	machine_name NVARCHAR(255) PRIMARY KEY,
+	platform_id INT NOT NULL DEFAULT 0,
+	platform_type INT NOT NULL DEFAULT 0,
+	repl_agent_deployable TINYINT(1) NOT NULL DEFAULT 0
+);
+
+CREATE TABLE Agents (
+	agents_id INT AUTO_INCREMENT PRIMARY KEY,
+	type INT NOT NULL,
+	agents_machine NVARCHAR(255) NOT NULL,
+	listen_port INT NOT NULL,
+	user_name NVARCHAR(255),
+	platform INT NOT NULL DEFAULT 0,
+	service_guid CHAR(36) NOT NULL,
+	is_purged TINYINT(1) NOT NULL DEFAULT 0,
+	UNIQUE (type, agents_machine)
+);
+
+CREATE TABLE AgentGroups (
+	AgentGroupID INT AUTO_INCREMENT PRIMARY KEY,
+	AgentGroupName NVARCHAR(255) NOT NULL UNIQUE,
+	Description NVARCHAR(1024)
+);
+
+CREATE TABLE LinkAgentGroupsAgents (
+	AgentGroupID INT NOT NULL,
+	agents_id INT NOT NULL PRIMARY KEY,
+	FOREIGN KEY (AgentGroupID) REFERENCES AgentGroups (AgentGroupID),
+	FOREIGN KEY (agents_id) REFERENCES Agents (agents_id)
+);
+
+CREATE TABLE VaultedCredentials (
+	user_name NVARCHAR(255) PRIMARY KEY,
+	password NVARCHAR(255)
+);
+
 DELIMITER //
 
 CREATE PROCEDURE nvsp_InsUpd_AccessGroupAccounts(IN p_access_group_id INT, IN p_account NVARCHAR(255),

@@ -1,3 +1,6 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using renvaTix.ADO;
 using Xunit;
 
@@ -11,7 +14,8 @@ namespace renvaTix.Tests
 	/// </summary>
 	internal static class Db
 	{
-		private static readonly string[] s_tables = { "AccessGroupAccounts", "AccessGroupPermissions", "AccessGroups", "AccessCheckers" };
+		private static readonly string[] s_tables = { "AccessGroupAccounts", "AccessGroupPermissions", "AccessGroups", "AccessCheckers",
+			"LinkAgentGroupsAgents", "Agents", "AgentGroups", "Machines", "VaultedCredentials" };
 
 		public static void Reset()
 		{
@@ -34,6 +38,36 @@ namespace renvaTix.Tests
 		public static void Permission(int groupId, string text)
 		{
 			NNonQuery.Execute("INSERT INTO AccessGroupPermissions VALUES (@p0, @p1)", groupId, text);
+		}
+	
+		public static void Machine(string name, int configuredPlatform, int foundPlatform, bool replAgentDeployable)
+		{
+			NNonQuery.Execute("INSERT INTO Machines VALUES (@p0, @p1, @p2, @p3)", name, configuredPlatform, foundPlatform, replAgentDeployable);
+		}
+
+		public static void Link(string groupId, string agentId)
+		{
+			NNonQuery.Execute("INSERT INTO LinkAgentGroupsAgents VALUES (@p0, @p1)", int.Parse(groupId), int.Parse(agentId));
+		}
+
+		/// <summary>
+		/// What Trace was given while the action ran.
+		/// </summary>
+		public static string Traced(Action action)
+		{
+			StringWriter trace = new StringWriter();
+			TextWriterTraceListener listener = new TextWriterTraceListener(trace);
+			Trace.Listeners.Add(listener);
+			try
+			{
+				action();
+			}
+			finally
+			{
+				listener.Flush();
+				Trace.Listeners.Remove(listener);
+			}
+			return trace.ToString();
 		}
 	}
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -12,23 +11,6 @@ namespace renvaTix.Tests
 {
 	public class OpAppSecurityTests
 	{
-		private static string Traced(Action write)
-		{
-			StringWriter trace = new StringWriter();
-			TextWriterTraceListener listener = new TextWriterTraceListener(trace);
-			Trace.Listeners.Add(listener);
-			try
-			{
-				write();
-			}
-			finally
-			{
-				listener.Flush();
-				Trace.Listeners.Remove(listener);
-			}
-			return trace.ToString();
-		}
-
 		[Fact]
 		public void ErrorsGoToTheManifestAndToTrace()
 		{
@@ -38,7 +20,7 @@ namespace renvaTix.Tests
 			StringWriter manifest = new StringWriter();
 			BusinessOperationManifestWriter writer = new BusinessOperationManifestWriter(manifest);
 
-			string trace = Traced(delegate
+			string trace = Db.Traced(delegate
 			{
 				OpAppSecurity.WriteUnsupportedWellKnownSid(writer, "S-1-5-32");
 				OpAppSecurity.WriteResolveGroupMemberships(writer, "alice", "Admins", new TargetInvocationException(thrown));
@@ -57,7 +39,7 @@ namespace renvaTix.Tests
 		[Fact]
 		public void WithoutManifestTheTraceLineIsStillWritten()
 		{
-			string trace = Traced(delegate { OpAppSecurity.WriteUnsupportedWellKnownSid(null, "S-1-5-32"); });
+			string trace = Db.Traced(delegate { OpAppSecurity.WriteUnsupportedWellKnownSid(null, "S-1-5-32"); });
 
 			Assert.Contains("Error resolving SID 'S-1-5-32'.", trace);
 		}

@@ -4,11 +4,12 @@ using System.Data;
 namespace renvaTix.ADO
 {
 	/// <summary>
-	/// Base of the table and view classes: a SELECT over one table or view, built from
+	/// A SELECT over one table or view, built from
 	/// SelectFields, Criteria, OrderBy, Distinct and Top, whose rows are read one at a time.
-	/// Reading a field past the last row gives the field type's default.
+	/// Reading a field past the last row gives the field type's default. The table and view
+	/// classes derive from it.
 	/// </summary>
-	public abstract class NQuery : IDisposable
+	public class NQuery : IDisposable
 	{
 		#region Member Variables
 
@@ -23,7 +24,7 @@ namespace renvaTix.ADO
 
 		#endregion
 
-		protected NQuery(string sSource)
+		public NQuery(string sSource)
 		{
 			m_sSource = sSource;
 		}
@@ -104,7 +105,7 @@ namespace renvaTix.ADO
 
 		#region Field Reads
 
-		protected object GetValue(string sColumn)
+		public object GetValue(string sColumn)
 		{
 			if (IsEoF())
 				return null;
@@ -112,17 +113,17 @@ namespace renvaTix.ADO
 			return value == DBNull.Value ? null : value;
 		}
 
-		protected int GetInt(string sColumn)
+		public int GetInt(string sColumn)
 		{
 			return Convert.ToInt32(GetValue(sColumn));
 		}
 
-		protected bool GetBool(string sColumn)
+		public bool GetBool(string sColumn)
 		{
 			return Convert.ToBoolean(GetValue(sColumn));
 		}
 
-		protected string GetString(string sColumn)
+		public string GetString(string sColumn)
 		{
 			object value = GetValue(sColumn);
 			return value == null ? null : value.ToString();

@@ -759,10 +759,7 @@ namespace renvaTix.DataCollector.AgentManagement
                 return;
             using( Agents agentsObj = new Agents() )
             {
-                // This assignment is replaced by the next line; only the last value given to
-                // SelectFields takes effect.
-                agentsObj.SelectFields = Agents.ColumnNames.agents_machine;
-                agentsObj.SelectFields = Agents.ColumnNames.type;
+                agentsObj.SelectFields = Agents.ColumnNames.agents_machine + "," + Agents.ColumnNames.type;
                 agentsObj.Query();
                 while( !agentsObj.IsEoF() )
                 {

@@ -1,0 +1,7 @@
+namespace renvaTix.DataCollector.AgentManagement
+{
+	public interface IAgent
+	{
+		Uri Id { get; }
+	}
+}

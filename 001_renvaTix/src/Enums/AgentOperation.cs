@@ -1,0 +1,9 @@
+namespace renvaTix.Enums
+{
+	public enum AgentOperation
+	{
+		Deployment,
+		Undeployment,
+		Upgrade
+	}
+}

@@ -1,0 +1,9 @@
+namespace renvaTix.Enums
+{
+	public enum AgentOperationSuccessReason
+	{
+		Success,
+		AgentAlreadyInstalled,
+		AgentAlreadyUninstalled
+	}
+}

@@ -1,0 +1,13 @@
+namespace renvaTix.Enums
+{
+	public enum AgentType
+	{
+		Unknown,
+		LegacyDataCollector,
+		LegacyServerAgent,
+		LegacySqlMon,
+		ReplAgent,
+		SqlCE,
+		Embedded
+	}
+}
