@@ -14,12 +14,19 @@ namespace renvaTix.DataCollector
 		public MachineObject(ObjectFactory owningFactory, Uri uri)
 			: base(owningFactory, uri)
 		{
-			using (NQuery machines = new NQuery("Machines"))
-			{
-				machines.Criteria = "machine_name = @p0";
-				machines.Query(uri.InstanceData);
+			using (NQuery machines = QueryMachine(uri.InstanceData))
 				m_platformType = (PlatformType)machines.GetInt("platform_type");
-			}
+		}
+
+		/// <summary>
+		/// The Machines row of the host; with none, its fields read as 0 and false.
+		/// </summary>
+		internal static NQuery QueryMachine(string sHost)
+		{
+			NQuery machines = new NQuery("Machines");
+			machines.Criteria = "machine_name = @p0";
+			machines.Query(sHost);
+			return machines;
 		}
 
 		public PlatformType PlatformType

@@ -16,10 +16,8 @@ namespace renvaTix.DataCollector.Configuration
 		public MachineConfigObject(ObjectFactory owningFactory, Uri uri)
 			: base(owningFactory, uri)
 		{
-			using (NQuery machines = new NQuery("Machines"))
+			using (NQuery machines = MachineObject.QueryMachine(uri.InstanceData))
 			{
-				machines.Criteria = "machine_name = @p0";
-				machines.Query(uri.InstanceData);
 				m_platformId = (PlatformType)machines.GetInt("platform_id");
 				m_bReplAgentDeployable = machines.GetBool("repl_agent_deployable");
 			}
