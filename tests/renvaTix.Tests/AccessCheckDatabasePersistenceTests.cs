@@ -72,6 +72,20 @@ namespace renvaTix.Tests
 
 			Assert.Equal(new[] { "erin" }, Accounts(m_persistence.GetAccessGroupMembers(10)));
 			Assert.Empty(m_persistence.GetAccessGroupMembers(11));
+			Assert.Equal(new[] { "dave" }, Accounts(new AccessCheckDatabasePersistence("Other").GetAccessGroupMembers(20)));
+		}
+
+		[Fact]
+		public void FailedSetAccessGroupsThrowsAndKeepsTheMembers()
+		{
+			AccessGroup admins = new AccessGroup(10, "Admins", "", new Set<AccessGroupPermission>());
+			admins.Members.Add(new AccessGroupMember("erin", SID_NAME_USE.SidTypeUser, "S-erin"));
+			AccessGroup operatorsWithoutMembers = m_persistence.GetAccessGroupInfo().Single(g => g.Name == "Operators");
+
+			Assert.ThrowsAny<Exception>(() => m_persistence.SetAccessGroups(new AccessGroup[] { admins, operatorsWithoutMembers }));
+
+			Assert.Equal(new[] { "alice", "bob" }, Accounts(m_persistence.GetAccessGroupMembers(10)));
+			Assert.Equal(new[] { "carol" }, Accounts(m_persistence.GetAccessGroupMembers(11)));
 		}
 
 		[Fact]

@@ -58,19 +58,23 @@ namespace renvaTix.Tests
 		}
 
 		[Fact]
-		public void RestoreWithoutBackupReportsFailure()
+		public void FailedBackupAndRestoreReachTheCaller()
 		{
 			TextWriter console = Console.Out;
 			StringWriter output = new StringWriter();
 			Console.SetOut(output);
 			try
 			{
-				new SnapshotDriver().RestoreSnapshot(Dir("empty"));
+				SnapshotDriver driver = new SnapshotDriver();
+				driver.AppDataDir = Dir("missing");
+				Assert.Throws<DirectoryNotFoundException>(() => driver.TakeSnapshot(Dir("snap")));
+				Assert.ThrowsAny<IOException>(() => new SnapshotDriver().RestoreSnapshot(Dir("empty")));
 			}
 			finally
 			{
 				Console.SetOut(console);
 			}
+			Assert.Contains("Back up failed to complete.", output.ToString());
 			Assert.Contains("Restore failed to complete.", output.ToString());
 		}
 	}

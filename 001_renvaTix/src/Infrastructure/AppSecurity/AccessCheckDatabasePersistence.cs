@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Diagnostics;
+using System.Transactions;
 using renvaTix.Collections.Generic;
 using renvaTix.ADO;
 using renvaTix.Security;
@@ -267,32 +268,39 @@ namespace renvaTix.Infrastructure.AppSecurity
 		{
 			try
 			{
-				// Removes every account of every group, then re-inserts only those in groups, so a
-				// group left out loses all its members.
-				string strDelete  = String.Format("DELETE FROM {0} "
-					, AccessGroupAccounts.TableName);
-				NNonQuery.Execute(strDelete); 
-
-				using (
-					AccessGroupAccounts accessGroupAccounts = new AccessGroupAccounts()
-					)
+				// Removes every account of this checker's groups, then re-inserts only those in
+				// groups, so a group left out loses all its members. One transaction, so a failure
+				// leaves the accounts as they were.
+				using (TransactionScope scope = new TransactionScope())
 				{
-					foreach (AccessGroup group in groups)
-					{
-						Set<AccessGroupMember> members = group.Members;
+					string strDelete  = String.Format("DELETE FROM {0} WHERE access_group_id IN "
+						+ "(SELECT access_group_id FROM AccessGroupsView WHERE access_checker_name = @p0)"
+						, AccessGroupAccounts.TableName);
+					NNonQuery.Execute(strDelete, m_sAccessCheckerName); 
 
-						// A group whose Members is null throws here; like any error, it is only
-						// traced, leaving the table already emptied.
-						foreach ( AccessGroupMember member in members)
+					using (
+						AccessGroupAccounts accessGroupAccounts = new AccessGroupAccounts()
+						)
+					{
+						foreach (AccessGroup group in groups)
 						{
-							nvsp_InsUpd_AccessGroupAccounts.Execute( (int)group.Id ,member.Name,(int)member.Sidnameuse ,member.SidString );
+							Set<AccessGroupMember> members = group.Members;
+
+							// A group whose Members is null throws here; like any error, it is traced
+							// and rethrown, and the transaction is rolled back.
+							foreach ( AccessGroupMember member in members)
+							{
+								nvsp_InsUpd_AccessGroupAccounts.Execute( (int)group.Id ,member.Name,(int)member.Sidnameuse ,member.SidString );
+							}
 						}
 					}
+					scope.Complete();
 				}
 			}
 			catch(Exception ex)
 			{
 				Trace.WriteLine(ex.Message);
+				throw;
 			}
 		}
 
@@ -417,6 +425,7 @@ namespace renvaTix.Infrastructure.AppSecurity
 			catch(Exception ex)
 			{
 				Trace.WriteLine(ex.Message);
+				throw;
 			}
 		}
 
@@ -429,6 +438,7 @@ namespace renvaTix.Infrastructure.AppSecurity
 			catch(Exception ex)
 			{
 				Trace.WriteLine(ex.Message);
+				throw;
 			}
 		}	
 
@@ -436,13 +446,13 @@ namespace renvaTix.Infrastructure.AppSecurity
 		{
 			try
 			{
-                // Errors are traced and swallowed, so removing a missing account and a failed
-                // delete look the same to the caller.
+                // Removing a missing account is no error; a failed delete is traced and rethrown.
                 nvsp_Delete_AccessGroupAccounts.Execute(access_group_id, account);
 			}
 			catch(Exception ex)
 			{
 				Trace.WriteLine(ex.Message);
+				throw;
 			}
 		}
 		#endregion	// ends IAccessCheckPersistence Implementation

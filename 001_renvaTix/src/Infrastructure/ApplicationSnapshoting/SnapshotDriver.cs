@@ -26,9 +26,8 @@ namespace renvaTix.Infrastructure.ApplicationSnapshoting
 		private DataSet m_DataSet = new DataSet("Snapshot Data");
 		private string m_sAppDataDir = string.Empty;
 		/// <summary>
-		/// Holds DatabaseSnapshotSpecification entries; each TakeSnapshot or RestoreSnapshot call
-		/// appends the primary database again, so reusing one driver processes it once per earlier
-		/// call as well.
+		/// Holds DatabaseSnapshotSpecification entries, one per snapshot file name; each TakeSnapshot
+		/// or RestoreSnapshot call sets the primary database's entry again.
 		/// </summary>
 		private ArrayList m_DatabaseSpecs = new ArrayList();
 
@@ -98,6 +97,14 @@ namespace renvaTix.Infrastructure.ApplicationSnapshoting
 
 		protected void AddDatabaseSnapshotSpecification(string sConnectionString, string sDbSnapshotName)
 		{
+			foreach ( DatabaseSnapshotSpecification dss in m_DatabaseSpecs )
+			{
+				if ( dss.DbSnapshotName == sDbSnapshotName )
+				{
+					dss.ConnectionString = sConnectionString;
+					return;
+				}
+			}
 			m_DatabaseSpecs.Add( new DatabaseSnapshotSpecification( sConnectionString, sDbSnapshotName ) );
 		}
 
@@ -241,12 +248,14 @@ namespace renvaTix.Infrastructure.ApplicationSnapshoting
 			{				
 				// FileMode.Create overwrites any SnapshotData.xml left by an earlier snapshot in
 				// the same folder.
-				FileStream DataSetWriteFile = new FileStream(DataSetLocation.GetPath(),FileMode.Create);
-				XmlTextWriter writer = new XmlTextWriter( DataSetWriteFile, System.Text.Encoding.Unicode);
-				m_DataSet.WriteXml( writer );
-				// Closing the writer also closes the FileStream; an exception before this line
-				// leaves the file open.
-				writer.Close( );
+				using ( FileStream DataSetWriteFile = new FileStream(DataSetLocation.GetPath(),FileMode.Create) )
+				{
+					XmlTextWriter writer = new XmlTextWriter( DataSetWriteFile, System.Text.Encoding.Unicode);
+					m_DataSet.WriteXml( writer );
+					// Closing the writer also closes the FileStream; on an exception before this
+					// line the using block closes the file.
+					writer.Close( );
+				}
 				WriteInfo("   Status:   Completed" );
 			}
 			catch ( Exception ex )
@@ -268,19 +277,21 @@ namespace renvaTix.Infrastructure.ApplicationSnapshoting
 			
 			try
 			{
-				FileStream DataSetReadFile = new FileStream(DataSetLocation.GetPath(), FileMode.Open);
-				XmlTextReader reader = new XmlTextReader( DataSetReadFile );
-				// DTDs are refused and no resolver is set, so the snapshot file cannot pull in
-				// external entities while it is read.
-				reader.DtdProcessing = DtdProcessing.Prohibit;
-				reader.XmlResolver = null;
-				// ReadXml merges into the existing DataSet, so properties already added stay, and
-				// a loaded row with a name already present can fail on the primary key.
-				m_DataSet.ReadXml( reader );
-				// Re-fetches the table by name so later AddProperty and GetProperty calls use the
-				// table held in the DataSet after the load.
-				m_dtProperties = m_DataSet.Tables[ SnapshotDriver.m_sPropertyTableName ];
-				reader.Close( );
+				using ( FileStream DataSetReadFile = new FileStream(DataSetLocation.GetPath(), FileMode.Open) )
+				{
+					XmlTextReader reader = new XmlTextReader( DataSetReadFile );
+					// DTDs are refused and no resolver is set, so the snapshot file cannot pull in
+					// external entities while it is read.
+					reader.DtdProcessing = DtdProcessing.Prohibit;
+					reader.XmlResolver = null;
+					// ReadXml merges into the existing DataSet, so properties already added stay, and
+					// a loaded row with a name already present can fail on the primary key.
+					m_DataSet.ReadXml( reader );
+					// Re-fetches the table by name so later AddProperty and GetProperty calls use the
+					// table held in the DataSet after the load.
+					m_dtProperties = m_DataSet.Tables[ SnapshotDriver.m_sPropertyTableName ];
+					reader.Close( );
+				}
 				WriteInfo("   Status:   Completed" );
 			}
 			catch ( Exception ex )
@@ -339,9 +350,9 @@ namespace renvaTix.Infrastructure.ApplicationSnapshoting
 			}
 			catch (Exception ex)
 			{
-				// Errors are written but not rethrown, so a caller cannot tell from this method
-				// whether the backup succeeded.
+				// Errors are written, then rethrown so the caller knows the backup failed.
 				WriteError("Back up failed to complete.", ex );
+				throw;
 			}
 		}
 
@@ -379,8 +390,9 @@ namespace renvaTix.Infrastructure.ApplicationSnapshoting
 			}
 			catch (Exception ex)
 			{
-				// As with TakeSnapshot, failures are only written, not rethrown to the caller.
+				// As with TakeSnapshot, failures are written and rethrown to the caller.
 				WriteError("Restore failed to complete.", ex );
+				throw;
 			}
 		}
 
