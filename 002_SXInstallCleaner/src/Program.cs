@@ -225,20 +225,27 @@ namespace SXInstallCleaner
                 )
             {
                 // Split on '.' expects at least four numeric parts. Any parts beyond the fourth
-                // are ignored, so "6.0.1.2.7" parses as 6.0.1.2. Convert.ToInt32 throws a
-                // FormatException on a non-numeric part, and the callers do not catch it.
+                // are ignored, so "6.0.1.2.7" parses as 6.0.1.2. A missing version, or a
+                // non-numeric part, is rejected like a short one.
                 string s = ".";
                 char[] separator = s.ToCharArray();
-                string[] ss = sVersion.Split(separator);
+                string[] ss = (sVersion ?? "").Split(separator);
 
-                // Thrown as an ArgumentException so that the Uninstall search, which catches
-                // ArgumentException, skips entries with short version strings.
+                // Thrown as an ArgumentException so that both searches, which catch
+                // ArgumentException, skip entries with invalid version strings.
                 if (ss.Length < 4) throw new ArgumentException("Invalid version string");
 
-                iMajorVersion = Convert.ToInt32(ss[0]);
-                iMinorVersion = Convert.ToInt32(ss[1]);
-                iBuildNumber = Convert.ToInt32(ss[2]);
-                iPatchNumber = Convert.ToInt32(ss[3]);
+                try
+                {
+                    iMajorVersion = Convert.ToInt32(ss[0]);
+                    iMinorVersion = Convert.ToInt32(ss[1]);
+                    iBuildNumber = Convert.ToInt32(ss[2]);
+                    iPatchNumber = Convert.ToInt32(ss[3]);
+                }
+                catch (FormatException fe)
+                {
+                    throw new ArgumentException("Invalid version string", fe);
+                }
 
             }
         }
@@ -545,8 +552,8 @@ namespace SXInstallCleaner
         private static void SearchSXInHKLMWindows(ref SortedList<string, ProductInfo> slDeleteProductSID)
         {
             // Products are keyed by ProductInfo, so two products with equal
-            // Major.Minor.Build.Patch cannot both be held. The second one found is dropped, either
-            // by the catch in the Uninstall pass or by an exception from SearchProductSubtree.
+            // Major.Minor.Build.Patch cannot both be held. The second one found is dropped by the
+            // catch in the Uninstall pass or in SearchProductSubtree.
             SortedList<ProductInfo, string > slFound = new SortedList<ProductInfo,string >();
 
             // Search in HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData
@@ -648,15 +655,17 @@ namespace SXInstallCleaner
                                     slFound.Remove(xinfo);
                                 }
                                 // Add throws an ArgumentException when another entry already has
-                                // the same version. Parse also throws it when a version has fewer
-                                // than four parts. The catch below swallows both, so such an entry
-                                // is skipped and never marked for removal.
+                                // the same version. Parse also throws it when a version is
+                                // invalid. The catch below swallows both, so such an entry is
+                                // skipped and never marked for removal.
                                 slFound.Add(info, sInfo);
                             }
                             catch (ArgumentException ae) {}
                         }
                     }
                 }
+
+                regKeyProduct.Close();
             }
 
             // Mark every found version except the highest one for removal
@@ -688,6 +697,8 @@ namespace SXInstallCleaner
             string sSubKey = String.Format(@"{0}\Products", sKey);
 
             RegistryKey regKey = regKeyRoot.OpenSubKey(sSubKey);
+            // A user holding only Components or Patches has no Products subkey.
+            if (regKey == null) return;
 
             string[] sProductSIDs = regKey.GetSubKeyNames();
             foreach (string sProductSID in sProductSIDs)
@@ -721,8 +732,9 @@ namespace SXInstallCleaner
                 string sDisplayVersion = regKey.GetValue("DisplayVersion") as string;
                 string sPublisher = regKey.GetValue("Publisher") as string;
 
-                // A missing DisplayVersion is passed on, and Parse then throws on null while
-                // building the ProductInfo. A missing name or publisher skips the product instead.
+                // A missing DisplayVersion is passed on, and Parse then rejects it while building
+                // the ProductInfo, as it does an invalid one. A missing name or publisher skips the
+                // product before that.
                 if ((sDisplayName != null) && (sPublisher != null)) {
                     if (ProductInfo.IsStorageX(sDisplayName,sPublisher) ||
                         ProductInfo.IsVFM(sDisplayName, sPublisher)) {
@@ -737,17 +749,23 @@ namespace SXInstallCleaner
                         List<string> arrComponents = new List<string>();
                         SearchComponents(sUserSID, sProductSID, ref arrComponents);
 
-                        arrResults.Add(
-                            new ProductInfo(
-                                sProductSID,
-                                sKey,
-                                sDisplayName,
-                                sDisplayVersion,
-                                sPublisher,
-                                ref arrComponents
-                                ), 
-                            sInfo
-                            );
+                        // Like the Uninstall pass, an invalid version or a second product with
+                        // the same version is skipped.
+                        try
+                        {
+                            arrResults.Add(
+                                new ProductInfo(
+                                    sProductSID,
+                                    sKey,
+                                    sDisplayName,
+                                    sDisplayVersion,
+                                    sPublisher,
+                                    ref arrComponents
+                                    ), 
+                                sInfo
+                                );
+                        }
+                        catch (ArgumentException ae) {}
                     }
                 }
             }
@@ -773,7 +791,9 @@ namespace SXInstallCleaner
                         break;
                     }
                 }
+                regKeyComp.Close();
             }
+            regKey.Close();
         }
 
         private static void RemoveObsoleteStartMenuItems()
@@ -895,6 +915,8 @@ namespace SXInstallCleaner
                 }
                 catch (System.ArgumentException ae) {}
             }
+
+            if (regKey != null) regKey.Close();
         }
 
         private static void DeleteRegistry(RegistryKey regKeyRoot, string sKey)

@@ -190,6 +190,26 @@ namespace SXInstallCleaner.Tests
         }
 
         [Fact]
+        public void CleanGoesOnPastAUserWithoutProductsAndARepeatedVersion()
+        {
+            SeedTwoVersions();
+            Registry.LocalMachine.CreateSubKey(sInstaller + @"\UserData\S-1-5-21-1\Components").Close();
+            Registry.LocalMachine.CreateSubKey(sInstaller + @"\UserData\S-1-5-21-2\Components").Close();
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(sInstaller + @"\UserData\S-1-5-21-2\Products\a1\InstallProperties"))
+            {
+                key.SetValue("DisplayName", "GaldaLor VFM");
+                key.SetValue("DisplayVersion", "6.0.1.0");
+                key.SetValue("Publisher", "IBM");
+            }
+
+            Run("-l", m_sLog);
+
+            Assert.Contains("Removing GaldaLor VFM [6.0.1.0]...", File.ReadAllText(m_sLog));
+            Assert.False(Exists(Registry.ClassesRoot, @"Installer\Products\a1"));
+            Assert.True(Exists(Registry.ClassesRoot, @"Installer\Products\a2"));
+        }
+
+        [Fact]
         public void SimulateLogsTheSameLinesAndChangesNothing()
         {
             SeedTwoVersions();
